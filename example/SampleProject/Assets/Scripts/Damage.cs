@@ -1,0 +1,7 @@
+namespace Sample
+{
+    public class Damage
+    {
+        public int amount;
+    }
+}

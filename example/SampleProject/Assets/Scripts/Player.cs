@@ -1,0 +1,12 @@
+namespace Sample
+{
+    public class Player
+    {
+        public Weapon weapon = new Weapon();
+
+        public int Attack()
+        {
+            return weapon.Hit().amount;
+        }
+    }
+}

@@ -1,0 +1,4 @@
+float4 Tint(float4 color)
+{
+    return color * 0.5;
+}
