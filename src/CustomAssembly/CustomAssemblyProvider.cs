@@ -131,17 +131,15 @@ namespace Pelvarel.CustomAssembly
         }
 
         /// <summary>
-        /// Both Except calls treat the lists as sets, so the count check is what catches
-        /// duplicates; ["a","a"] and ["a","b"] fail on content, but ["a","a","b"] and ["a","b","b"]
-        /// pass.
+        /// Lists are equal when each item occurs as often in both, in any order.
         /// </summary>
         public static bool CompareListsIgnoringOrder(List<string> list1, List<string> list2)
         {
             // Check if both lists have the same number of elements
             bool listsHaveSameCount = list1.Count == list2.Count;
 
-            // Check if all elements of list1 are in list2 (and vice versa)
-            bool listsContainSameElements = !list1.Except(list2).Any() && !list2.Except(list1).Any();
+            // Check that both lists hold each element as often, by comparing them sorted
+            bool listsContainSameElements = list1.OrderBy(item => item, StringComparer.Ordinal).SequenceEqual(list2.OrderBy(item => item, StringComparer.Ordinal));
 
             // Return true if both conditions are met, indicating that the lists are the same
             return listsHaveSameCount && listsContainSameElements;

@@ -62,7 +62,7 @@ namespace Pelvarel.Scripts
                 return new SceneScriptReferences()
                 {
                     scriptReferences = scriptsToAnalyze,
-                    willCompile = _compileErrors,
+                    willCompile = !_compileErrors,
                     exceededMaxAttempts = true
                 };
             }
@@ -95,7 +95,7 @@ namespace Pelvarel.Scripts
                 return new SceneScriptReferences()
                 {
                     scriptReferences = relevantScripts,
-                    willCompile = _compileErrors
+                    willCompile = !_compileErrors
                 };
             }
             
@@ -704,14 +704,12 @@ namespace Pelvarel.Scripts
                 }
             }
 
+            // The same holds for each generic interface the type implements.
             foreach (var interfaceType in type.Interfaces)
             {
-                // An interface's BaseType is always null in Roslyn, so this branch never adds a
-                // path as written.
-                baseType = interfaceType.BaseType;
-                if (baseType != null && baseType.IsGenericType)
+                if (interfaceType.IsGenericType)
                 {
-                    foreach (Location location in interfaceType.BaseType.OriginalDefinition.Locations)
+                    foreach (Location location in interfaceType.OriginalDefinition.Locations)
                     {
                         string filePath = location.SourceTree?.FilePath;
                         if (!string.IsNullOrEmpty(filePath))
@@ -742,13 +740,12 @@ namespace Pelvarel.Scripts
         private static string ConvertToRelativePath(string absolutePath)
         {
             string normalizedPath = absolutePath.Replace("\\", "/");
-            // The first occurrence of "Assets/" is used, matched without regard to case. A parent
-            // folder with that name earlier in the absolute path would yield a longer,
-            // wrong-rooted path. Paths without it are returned unchanged and later filtered out.
-            int assetsIndex = normalizedPath.IndexOf("Assets/", System.StringComparison.OrdinalIgnoreCase);
+            // The path is made relative to the project's own Assets folder, whatever its parent
+            // folders are named. Paths outside it are returned unchanged and later filtered out.
+            string assetsPath = Application.dataPath.Replace("\\", "/") + "/";
 
-            return assetsIndex >= 0
-                ? normalizedPath.Substring(assetsIndex)
+            return normalizedPath.StartsWith(assetsPath, System.StringComparison.Ordinal)
+                ? "Assets/" + normalizedPath.Substring(assetsPath.Length)
                 : normalizedPath;
         }
 

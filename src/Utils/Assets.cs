@@ -11,14 +11,14 @@ namespace Pelvarel.Utils
     {
         public static List<string> CollectAllResources()
         {
-            // Every folder named Resources at any depth counts; files in nested Resources folders
-            // can be listed twice.
+            // Every folder named Resources at any depth counts; a file in nested Resources folders
+            // is found through each of them, so the list is made distinct.
             var directories = Directory.GetDirectories(Initializer.ProjectAssetsPath, "Resources", SearchOption.AllDirectories);
             var filesWithDirectory = directories.SelectMany(directory => Directory.GetFiles(directory, "*.*", SearchOption.AllDirectories).Select(file => (directory, file)));
             var filteredFiles = filesWithDirectory.Where(tuple => !tuple.file.EndsWith(".meta") && !IsCodeFile(tuple.file));
             // Paths become project-relative, e.g. "<ProjectAssetsPath>/UI/Resources/icon.png"
             // gives "Assets/UI/Resources/icon.png", with backslashes turned into forward slashes.
-            var hashedFiles = filteredFiles.Select(tuple => "Assets" + tuple.file.Replace(Initializer.ProjectAssetsPath, "").Replace('\\', '/')).ToList();
+            var hashedFiles = filteredFiles.Select(tuple => "Assets" + tuple.file.Replace(Initializer.ProjectAssetsPath, "").Replace('\\', '/')).Distinct().ToList();
             return hashedFiles;
         }
         
