@@ -32,18 +32,19 @@ namespace UnityEditor.Compilation
             var scripts = Directory.GetFiles("Assets", "*.cs", SearchOption.AllDirectories).Select(path => path.Replace('\\', '/')).ToList();
             var asmdefs = Directory.GetFiles("Assets", "*.asmdef", SearchOption.AllDirectories);
             var frameworkAssemblies = ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")).Split(Path.PathSeparator);
+            var scriptsByAsmdef = scripts.ToLookup(NearestAsmdef);
             var assemblies = asmdefs.Select(asmdef => new Assembly
             {
                 name = AssemblyName(asmdef),
-                sourceFiles = scripts.Where(script => NearestAsmdef(script) == asmdef).ToArray(),
+                sourceFiles = scriptsByAsmdef[asmdef].ToArray(),
                 defines = HostDefines,
-                compiledAssemblyReferences = frameworkAssemblies.Append(typeof(CompilationPipeline).Assembly.Location).ToArray(),
-                outputPath = $"Library/ScriptAssemblies/{AssemblyName(asmdef)}.dll"
+                compiledAssemblyReferences = frameworkAssemblies.Append(typeof(CompilationPipeline).Assembly.Location).ToArray()
             }).ToArray();
 
             // References name other assemblies of the project; names not in the project are skipped.
             for (var i = 0; i < assemblies.Length; i++)
             {
+                assemblies[i].outputPath = $"Library/ScriptAssemblies/{assemblies[i].name}.dll";
                 var referenceNames = ReadAsmdef(asmdefs[i]).TryGetProperty("references", out var references)
                     ? references.EnumerateArray().Select(reference => reference.GetString()).ToList()
                     : new List<string>();

@@ -15,9 +15,9 @@ namespace Pelvarel.Tests
     {
         private const string AsmdefPath = "Assets/CaffeinePlus.asmdef";
 
-        private static AssemblyDefinition ReadAsmdef(string path = AsmdefPath)
+        private static AssemblyDefinition ReadAsmdef()
         {
-            return JsonUtility.FromJson<AssemblyDefinition>(File.ReadAllText(path));
+            return JsonUtility.FromJson<AssemblyDefinition>(File.ReadAllText(AsmdefPath));
         }
 
         [Fact]
@@ -30,8 +30,9 @@ namespace Pelvarel.Tests
             var editorCode = new AssemblyLoadContext("domain reload").LoadFromAssemblyPath(typeof(Initializer).Assembly.Location);
             RuntimeHelpers.RunClassConstructor(editorCode.GetType("Pelvarel.Initializer").TypeHandle);
 
-            Assert.Equal("CaffeinePlus", ReadAsmdef().name);
-            Assert.Equal(CaffeinePlusReferences.References, ReadAsmdef().references);
+            var created = ReadAsmdef();
+            Assert.Equal("CaffeinePlus", created.name);
+            Assert.Equal(CaffeinePlusReferences.References, created.references);
             Assert.True(File.Exists(AsmdefPath + ".meta"));
         }
 
@@ -44,9 +45,10 @@ namespace Pelvarel.Tests
 
             CustomAssemblyProvider.Init();
 
-            Assert.Equal(CaffeinePlusReferences.References, ReadAsmdef().references);
-            Assert.True(ReadAsmdef().allowUnsafeCode);
-            Assert.Equal(new[] { "KEEP" }, ReadAsmdef().defineConstraints);
+            var rewritten = ReadAsmdef();
+            Assert.Equal(CaffeinePlusReferences.References, rewritten.references);
+            Assert.True(rewritten.allowUnsafeCode);
+            Assert.Equal(new[] { "KEEP" }, rewritten.defineConstraints);
 
             var matching = JsonSerializer.Serialize(new { name = "CaffeinePlus", references = Enumerable.Reverse(CaffeinePlusReferences.References) });
             File.WriteAllText(AsmdefPath, matching);
