@@ -82,11 +82,18 @@ namespace Pelvarel.Scripts
             }
 
             // The trees, the compilation and the set of project types are rebuilt on every pass
-            // and torn down right after it. Files that change on disk between passes are read
-            // again.
-            StartAnalyzer();
-            List<string> relevantScripts = CoreLogic(scriptDependencies);
-            EndAnalyzer();
+            // and torn down right after it, even when the pass throws. Files that change on disk
+            // between passes are read again.
+            List<string> relevantScripts;
+            try
+            {
+                StartAnalyzer();
+                relevantScripts = CoreLogic(scriptDependencies);
+            }
+            finally
+            {
+                EndAnalyzer();
+            }
 
             // When widening the set added no new script since the previous pass, another pass
             // cannot change the result, so the loop stops here rather than compiling again.
@@ -145,7 +152,7 @@ namespace Pelvarel.Scripts
         /// </summary>
         private static void EndAnalyzer()
         {
-            _assemblyDeclaredTypes.Clear();
+            _assemblyDeclaredTypes?.Clear();
             _syntaxTrees.Clear();
 
             _referencedTypes.Clear();
