@@ -31,11 +31,12 @@ namespace UnityEditor.Compilation
         {
             var scripts = Directory.GetFiles("Assets", "*.cs", SearchOption.AllDirectories).Select(path => path.Replace('\\', '/')).ToList();
             var asmdefs = Directory.GetFiles("Assets", "*.asmdef", SearchOption.AllDirectories);
+            var definitions = asmdefs.Select(ReadAsmdef).ToArray();
             var frameworkAssemblies = ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")).Split(Path.PathSeparator);
             var scriptsByAsmdef = scripts.ToLookup(NearestAsmdef);
-            var assemblies = asmdefs.Select(asmdef => new Assembly
+            var assemblies = asmdefs.Select((asmdef, i) => new Assembly
             {
-                name = AssemblyName(asmdef),
+                name = definitions[i].GetProperty("name").GetString(),
                 sourceFiles = scriptsByAsmdef[asmdef].ToArray(),
                 defines = HostDefines,
                 compiledAssemblyReferences = frameworkAssemblies.Append(typeof(CompilationPipeline).Assembly.Location).ToArray()
@@ -45,7 +46,7 @@ namespace UnityEditor.Compilation
             for (var i = 0; i < assemblies.Length; i++)
             {
                 assemblies[i].outputPath = $"Library/ScriptAssemblies/{assemblies[i].name}.dll";
-                var referenceNames = ReadAsmdef(asmdefs[i]).TryGetProperty("references", out var references)
+                var referenceNames = definitions[i].TryGetProperty("references", out var references)
                     ? references.EnumerateArray().Select(reference => reference.GetString()).ToList()
                     : new List<string>();
                 assemblies[i].assemblyReferences = assemblies.Where(assembly => referenceNames.Contains(assembly.name)).ToArray();
