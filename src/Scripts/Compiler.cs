@@ -92,10 +92,8 @@ namespace Pelvarel.Scripts
                 // compile our DLL
                 using var outputStream = new FileStream(dllPath, FileMode.Create, FileAccess.Write, FileShare.None);
                 using var pdbStream = new FileStream(pdbPath, FileMode.Create, FileAccess.Write, FileShare.None);
-                var emitOpts = new EmitOptions(false, DebugInformationFormat.PortablePdb, null, null, 0,
-                    0, false, default, null, false, true, default, null);
-                var emitResult = compilation.Emit(outputStream, pdbStream, null, null, null,
-                    emitOpts, null, null, null, null, default);
+                var emitOpts = new EmitOptions(debugInformationFormat: DebugInformationFormat.PortablePdb);
+                var emitResult = compilation.Emit(outputStream, pdbStream, options: emitOpts);
                 // Only error diagnostics are logged; warnings do not stop the build.
                 if (!emitResult.Success)
                 {
