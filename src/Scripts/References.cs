@@ -192,8 +192,7 @@ namespace Pelvarel.Scripts
                         }
                     }
 
-                    SemanticModel semanticModel2 = _compilation.GetSemanticModel(syntaxTree);
-                    INamedTypeSymbol symbol = semanticModel2.GetDeclaredSymbol(typeDeclaration);
+                    INamedTypeSymbol symbol = _compilation.GetSemanticModel(syntaxTree).GetDeclaredSymbol(typeDeclaration);
                     if (symbol != null) {
                         ProcessMainTypeDeclarations(symbol);
                     }
@@ -294,18 +293,16 @@ namespace Pelvarel.Scripts
 
             // Analyze members
             foreach (var member in type.GetMembers()) {
-                ISymbol mem = member;
-
-                if (mem is IMethodSymbol method) {
+                if (member is IMethodSymbol method) {
                     AnalyzeAndCollectMethod(method, additionalTypesToAnalyze);
                 }
-                else if (mem is IFieldSymbol field) {
+                else if (member is IFieldSymbol field) {
                     AnalyzeAndCollectField(field, additionalTypesToAnalyze);
                 }
-                else if (mem is IPropertySymbol property) {
+                else if (member is IPropertySymbol property) {
                     AnalyzeAndCollectProperty(property, additionalTypesToAnalyze);
                 }
-                else if (mem is INamedTypeSymbol nestedType) {
+                else if (member is INamedTypeSymbol nestedType) {
                     AnalyzeAndCollectNestedType(nestedType, additionalTypesToAnalyze);
                 }
             }
@@ -373,9 +370,9 @@ namespace Pelvarel.Scripts
         private static void AnalyzeAndCollectMethod(IMethodSymbol method, HashSet<INamedTypeSymbol> additionalTypesToAnalyze) {
             if (method == null) return;
 
-            AnalyzeAndCollectType(method.ReturnType as INamedTypeSymbol, additionalTypesToAnalyze);
+            AnalyzeAndCollectType(method.ReturnType, additionalTypesToAnalyze);
             foreach (var param in method.Parameters) {
-                AnalyzeAndCollectType(param.Type as INamedTypeSymbol, additionalTypesToAnalyze);
+                AnalyzeAndCollectType(param.Type, additionalTypesToAnalyze);
             }
 
             foreach (var syntaxReference in method.DeclaringSyntaxReferences)
@@ -460,14 +457,14 @@ namespace Pelvarel.Scripts
                                 var firstParameter = invokedMethod.Parameters.FirstOrDefault();
                                 if (firstParameter != null)
                                 {
-                                    AnalyzeAndCollectType(firstParameter.Type as INamedTypeSymbol, additionalTypesToAnalyze);
+                                    AnalyzeAndCollectType(firstParameter.Type, additionalTypesToAnalyze);
                                 }
                             }
 
-                            AnalyzeAndCollectType(invokedMethod.ReturnType as INamedTypeSymbol, additionalTypesToAnalyze);
+                            AnalyzeAndCollectType(invokedMethod.ReturnType, additionalTypesToAnalyze);
                             foreach (var param in invokedMethod.Parameters)
                             {
-                                AnalyzeAndCollectType(param.Type as INamedTypeSymbol, additionalTypesToAnalyze);
+                                AnalyzeAndCollectType(param.Type, additionalTypesToAnalyze);
                             }
                         }
                     }
@@ -630,10 +627,10 @@ namespace Pelvarel.Scripts
                     if (symbolInfo.Symbol is IMethodSymbol invokedMethod)
                     {
                         AnalyzeAndCollectType(invokedMethod.ContainingType, additionalAnalysis);
-                        AnalyzeAndCollectType(invokedMethod.ReturnType as INamedTypeSymbol, additionalAnalysis);
+                        AnalyzeAndCollectType(invokedMethod.ReturnType, additionalAnalysis);
                         foreach (var param in invokedMethod.Parameters)
                         {
-                            AnalyzeAndCollectType(param.Type as INamedTypeSymbol, additionalAnalysis);
+                            AnalyzeAndCollectType(param.Type, additionalAnalysis);
                         }
                     }
                 }
