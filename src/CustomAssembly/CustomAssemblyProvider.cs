@@ -94,9 +94,9 @@ namespace Pelvarel.CustomAssembly
             if (foundAssets.Length < 1)
                 return;
 
-            foreach (var path in foundAssets)
+            foreach (var guid in foundAssets)
             {
-                var assetPath = AssetDatabase.GUIDToAssetPath(path);
+                var assetPath = AssetDatabase.GUIDToAssetPath(guid);
 
                 var fileName = Path.GetFileName(assetPath);
                 if (fileName == "CaffeinePlus.asmdef" && File.Exists(assetPath))
@@ -163,10 +163,10 @@ namespace Pelvarel.CustomAssembly
             if (!File.Exists(AsmdefPath))
                 return false;
             
-            string[] allCscFiles = Directory.GetFiles("Assets", "*.cs", SearchOption.AllDirectories);
+            string[] allScriptFiles = Directory.GetFiles("Assets", "*.cs", SearchOption.AllDirectories);
 
             string assemblyNameToCheck = "CaffeinePlus.dll";
-            return allCscFiles
+            return allScriptFiles
                 .Select(path => new { path, monoScript = AssetDatabase.LoadAssetAtPath<MonoScript>(path) })
                 .Where(a => a.monoScript != null)
                 .Select(a => CompilationPipeline.GetAssemblyNameFromScriptPath(a.path))

@@ -18,8 +18,8 @@ namespace Pelvarel.Utils
             var filteredFiles = filesWithDirectory.Where(tuple => !tuple.file.EndsWith(".meta") && !IsCodeFile(tuple.file));
             // Paths become project-relative, e.g. "<ProjectAssetsPath>/UI/Resources/icon.png"
             // gives "Assets/UI/Resources/icon.png", with backslashes turned into forward slashes.
-            var hashedFiles = filteredFiles.Select(tuple => "Assets" + tuple.file.Replace(Initializer.ProjectAssetsPath, "").Replace('\\', '/')).Distinct().ToList();
-            return hashedFiles;
+            var resourcePaths = filteredFiles.Select(tuple => "Assets" + tuple.file.Replace(Initializer.ProjectAssetsPath, "").Replace('\\', '/')).Distinct().ToList();
+            return resourcePaths;
         }
         
         
@@ -46,12 +46,12 @@ namespace Pelvarel.Utils
             // Only player assemblies are searched, so a module with that name that is editor-only
             // is not found.
             UnityEditor.Compilation.Assembly[] assemblies = CompilationPipeline.GetAssemblies(AssembliesType.Player);
-            var caffeineCodeEditorAssembly = assemblies.FirstOrDefault(a => a.name == asmdefName);
-            if (caffeineCodeEditorAssembly != null)
+            var caffeinePlusAssembly = assemblies.FirstOrDefault(a => a.name == asmdefName);
+            if (caffeinePlusAssembly != null)
             {
                 // Source paths come from the compilation pipeline as they stand and are not
                 // rewritten into the "Assets/..." form.
-                return caffeineCodeEditorAssembly.sourceFiles.ToList();
+                return caffeinePlusAssembly.sourceFiles.ToList();
             }
             else
             {
