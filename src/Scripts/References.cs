@@ -594,7 +594,7 @@ namespace Pelvarel.Scripts
         /// <summary>
         /// Arrays, pointers and type parameters are not named types and are ignored here.
         /// </summary>
-        private static void AnalyzeAndCollectType(ITypeSymbol typeSymbol, HashSet<INamedTypeSymbol> additionalAnalysis)
+        private static void AnalyzeAndCollectType(ITypeSymbol typeSymbol, HashSet<INamedTypeSymbol> additionalTypesToAnalyze)
         {
             INamedTypeSymbol namedType = typeSymbol as INamedTypeSymbol;
             if (namedType != null)
@@ -605,7 +605,7 @@ namespace Pelvarel.Scripts
                     _referencedTypes.Add(namedType);
                     if (!_alreadyAnalyzedTypes.Contains(normalizedType))
                     {
-                        additionalAnalysis.Add(namedType);
+                        additionalTypesToAnalyze.Add(namedType);
                     }
                 }
             }
@@ -614,7 +614,7 @@ namespace Pelvarel.Scripts
         /// Only calls, member accesses and object creations inside the accessor are examined. Local
         /// declarations in accessors are not scanned.
         /// </summary>
-        private static void AnalyzeAccessorBody(BlockSyntax accessorBody, SemanticModel semanticModel, HashSet<INamedTypeSymbol> additionalAnalysis)
+        private static void AnalyzeAccessorBody(BlockSyntax accessorBody, SemanticModel semanticModel, HashSet<INamedTypeSymbol> additionalTypesToAnalyze)
         {
             if (accessorBody == null) return;
 
@@ -626,11 +626,11 @@ namespace Pelvarel.Scripts
                     var symbolInfo = semanticModel.GetSymbolInfo(invocation);
                     if (symbolInfo.Symbol is IMethodSymbol invokedMethod)
                     {
-                        AnalyzeAndCollectType(invokedMethod.ContainingType, additionalAnalysis);
-                        AnalyzeAndCollectType(invokedMethod.ReturnType, additionalAnalysis);
+                        AnalyzeAndCollectType(invokedMethod.ContainingType, additionalTypesToAnalyze);
+                        AnalyzeAndCollectType(invokedMethod.ReturnType, additionalTypesToAnalyze);
                         foreach (var param in invokedMethod.Parameters)
                         {
-                            AnalyzeAndCollectType(param.Type, additionalAnalysis);
+                            AnalyzeAndCollectType(param.Type, additionalTypesToAnalyze);
                         }
                     }
                 }
@@ -641,7 +641,7 @@ namespace Pelvarel.Scripts
                     var typeInfo = semanticModel.GetTypeInfo(access);
                     if (typeInfo.Type is INamedTypeSymbol)
                     {
-                        AnalyzeAndCollectType(typeInfo.Type, additionalAnalysis);
+                        AnalyzeAndCollectType(typeInfo.Type, additionalTypesToAnalyze);
                     }
                 }
 
@@ -651,7 +651,7 @@ namespace Pelvarel.Scripts
                     var typeInfo = semanticModel.GetTypeInfo(creation);
                     if (typeInfo.Type is INamedTypeSymbol)
                     {
-                        AnalyzeAndCollectType(typeInfo.Type, additionalAnalysis);
+                        AnalyzeAndCollectType(typeInfo.Type, additionalTypesToAnalyze);
                     }
                 }
             }
@@ -672,7 +672,7 @@ namespace Pelvarel.Scripts
                 // therefore share the cache entry only when their names are equal.
                 if (!scriptCache.TryGetValue(typeName, out var scripts))
                 {
-                    scripts = GetFilePathsFromDebugInfo(type);
+                    scripts = GetFilePathsFromLocations(type);
                     if (scripts == null || scripts.Count < 1)
                         continue;
                     
@@ -687,7 +687,7 @@ namespace Pelvarel.Scripts
                 }
             }
         }
-        private static HashSet<string> GetFilePathsFromDebugInfo(INamedTypeSymbol type)
+        private static HashSet<string> GetFilePathsFromLocations(INamedTypeSymbol type)
         {
             var filePaths = new HashSet<string>();
 
@@ -860,8 +860,8 @@ namespace Pelvarel.Scripts
                 // files removed between listing and reading.
                 if (File.Exists(scriptFile))
                 {
-                    string scriptFileRead = File.ReadAllText(scriptFile);
-                    var syntaxTree = CSharpSyntaxTree.ParseText(scriptFileRead, parseOptions, path: scriptFile);
+                    string scriptText = File.ReadAllText(scriptFile);
+                    var syntaxTree = CSharpSyntaxTree.ParseText(scriptText, parseOptions, path: scriptFile);
                     var root = syntaxTree.GetRoot();
                     var typeDeclarations = root.DescendantNodes()
                         .OfType<TypeDeclarationSyntax>()
@@ -929,8 +929,8 @@ namespace Pelvarel.Scripts
             // directory, which in the editor is the project root.
             foreach (var scriptFile in scriptPaths)
             {
-                string scriptFileRead = File.ReadAllText(scriptFile);
-                var syntaxTree = CSharpSyntaxTree.ParseText(scriptFileRead, parseOptions, path: scriptFile);
+                string scriptText = File.ReadAllText(scriptFile);
+                var syntaxTree = CSharpSyntaxTree.ParseText(scriptText, parseOptions, path: scriptFile);
 
                 var root = syntaxTree.GetRoot();
                 List<TypeDeclarationSyntax> declarations = root.DescendantNodes()
